@@ -106,7 +106,7 @@ public class Bridge {
     string passage = window.GetText(401), selected = seed.GetText(151); int start = selection.GetText(401).Length, end = start + selected.Length, selectionStart = start, selectionLength = selected.Length; if (passage.Length > 400 || selected.Length > 150 || end > passage.Length) throw new Exception("Select a shorter phrase.");
     // This uses the same automatic word choice as the plain edit path, applied to the surrounding
     // window.
-    if (automatic && selected.Length == 0) { var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase); foreach (Match word in Regex.Matches(passage, @"\b[\p{L}]{5,}\b")) if (!seen.Add(word.Value)) { start = word.Index; end = start + word.Length; selected = word.Value; break; } if (selected.Length == 0) { selectionStart = selection.GetText(401).Length; foreach (Match word in Regex.Matches(passage, @"\b[\p{L}]{3,}\b")) if (word.Index <= selectionStart) { start = word.Index; end = start + word.Length; selected = word.Value; } else break; } }
+    if (automatic && selected.Length == 0) { var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase); if (Listed(policy, "categories", "repetition", true)) foreach (Match word in Regex.Matches(passage, @"\b[\p{L}]{5,}\b")) if (!seen.Add(word.Value)) { start = word.Index; end = start + word.Length; selected = word.Value; break; } if (selected.Length == 0) { selectionStart = selection.GetText(401).Length; foreach (Match word in Regex.Matches(passage, @"\b[\p{L}]{3,}\b")) if (word.Index <= selectionStart) { start = word.Index; end = start + word.Length; selected = word.Value; } else break; } }
     if (command == "capture" && selected.Trim().Length == 0) throw new Exception("Select a word or short phrase first.");
     // Replacement writes the whole value, so it is allowed only when the window covers the entire
     // document. A partial window would otherwise overwrite the text outside it.
@@ -120,7 +120,7 @@ public class Bridge {
     var capture = Field(req, "capture", null) as Dictionary<string,object>; if (capture == null || Str(capture, "id") != id || Str(capture, "app") != app || createdAt - Convert.ToInt64(Field(capture, "createdAt", 0)) > 30000 || !canReplaceExact) throw new Exception("The target changed or direct replacement is unsupported. Capture again or use Copy.");
     string expected = command == "undo" ? Str(req, "expected") : Str(capture, "passage"); if (passage != expected) throw new Exception("Text changed. Nothing was replaced.");
     start = Num(capture, "start"); end = Num(capture, "end"); string rep = Str(req, "replacement");
-    if (start < 0 || end <= start || end > expected.Length || rep.Length > 400) throw new Exception("Invalid edit.");
+    if (start < 0 || end <= start || end > Str(capture, "passage").Length || rep.Length > 400) throw new Exception("Invalid edit.");
     // Selection offsets are measured again and compared with the capture, so a caret move after
     // capture blocks apply.
     if (command == "apply" && (selection.GetText(401).Length != Num(capture, "selectionStart") || seed.GetText(151).Length != Num(capture, "selectionLength"))) throw new Exception("Selection changed. Nothing was replaced.");

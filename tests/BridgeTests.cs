@@ -36,4 +36,23 @@ public class BridgeTests : IDisposable {
     Focus("notes", Colour); var result = Ask("capture")["result"];
     Assert.Equal(("I like this colour", 12, 18, 196, 224), ((string)result["passage"], (int)result["start"], (int)result["end"], (int)result["x"], (int)result["y"]));
   }
+  // A classic edit control takes the message path; any other class goes through TextPattern.
+  [Theory, InlineData("WindowsForms10.EDIT.app.0.1"), InlineData("RICHEDIT50W")] public void ApplyThenUndoRestoresThePassage(string windowClass) {
+    Focus("notes", $"class={windowClass}\n{Colour}"); string capture = ",\"capture\":" + Ask("capture")["result"].ToJsonString();
+    Assert.Equal("I like this hue", (string)Ask("apply", ",\"replacement\":\"hue\"" + capture)["result"]["value"]); Assert.Equal("I like this hue", Text);
+    Assert.Equal("I like this colour", (string)Ask("undo", ",\"expected\":\"I like this hue\"" + capture)["result"]["value"]); Assert.Equal("I like this colour", Text);
+  }
+  // With no selection it takes the repeated word only when the policy lists "repetition", else the word at the caret.
+  [Theory]
+  [InlineData("Edit", "8,8", "", 6, 11)]
+  [InlineData("Edit", "8,8", "\"repetition\"", 13, 18)]
+  [InlineData("Edit", "0,5", "\"repetition\"", 0, 5)]
+  [InlineData("RICHEDIT50W", "8,8", "", 6, 11)]
+  [InlineData("RICHEDIT50W", "8,8", "\"repetition\"", 13, 18)]
+  [InlineData("RICHEDIT50W", "0,5", "\"repetition\"", 0, 5)]
+  public void AutomaticCapturePicksAWord(string windowClass, string selection, string categories, int start, int end) {
+    Focus("notes", $"class={windowClass}\nselection={selection}\ntext=Hello there, hello again");
+    var result = Send($"{{\"command\":\"capture\",\"kind\":\"automatic\",\"policy\":{{\"contextConsent\":true,\"autoConsent\":true,\"mode\":\"auto\",\"allowApps\":[\"notes\"],\"categories\":[{categories}]}}}}")["result"];
+    Assert.Equal((start, end), ((int)result["start"], (int)result["end"]));
+  }
 }
