@@ -34,7 +34,7 @@ public class Bridge {
   /// copied text can never be cut short without being noticed. Both native buffers are freed in
   /// finally, even when Send throws on timeout.
   /// </summary>
-  static object PlainEdit(Dictionary<string,object> req, AutomationElement element, string app, IntPtr handle, ValuePattern value) { int window = Send(handle, 0x000E, IntPtr.Zero, IntPtr.Zero).ToInt32(); if (window < 0 || window > 400) throw new Exception("This field supports safe capture only for text up to 400 characters."); IntPtr buffer = Marshal.AllocHGlobal(804), pair = Marshal.AllocHGlobal(8); string text; int start, end; try { Send(handle, 0x000D, new IntPtr(402), buffer); text = Marshal.PtrToStringUni(buffer) ?? ""; Marshal.WriteInt32(pair, 0); Marshal.WriteInt32(pair, 4, 0); Send(handle, 0x00B0, pair, IntPtr.Add(pair, 4)); start = Marshal.ReadInt32(pair); end = Marshal.ReadInt32(pair, 4); } finally { Marshal.FreeHGlobal(buffer); Marshal.FreeHGlobal(pair); } if (text.Length > 400 || start < 0 || end < start || end > text.Length) throw new Exception("Selection is unavailable."); int selectionStart = start, selectionLength = end - start;
+  static object PlainEdit(Dictionary<string,object> req, AutomationElement element, string app, IntPtr handle, ValuePattern value) { int length = Send(handle, 0x000E, IntPtr.Zero, IntPtr.Zero).ToInt32(); if (length < 0 || length > 400) throw new Exception("This field supports safe capture only for text up to 400 characters."); IntPtr buffer = Marshal.AllocHGlobal(804), pair = Marshal.AllocHGlobal(8); string text; int start, end; try { Send(handle, 0x000D, new IntPtr(402), buffer); text = Marshal.PtrToStringUni(buffer) ?? ""; Marshal.WriteInt32(pair, 0); Marshal.WriteInt32(pair, 4, 0); Send(handle, 0x00B0, pair, IntPtr.Add(pair, 4)); start = Marshal.ReadInt32(pair); end = Marshal.ReadInt32(pair, 4); } finally { Marshal.FreeHGlobal(buffer); Marshal.FreeHGlobal(pair); } if (text.Length > 400 || start < 0 || end < start || end > text.Length) throw new Exception("Selection is unavailable."); int selectionStart = start, selectionLength = end - start;
     // Automatic mode with no selection picks the first word of five or more letters that repeats,
     // ignoring case, but only when the policy lists "repetition" under "categories". Otherwise it
     // picks the last word of three or more letters that starts at or before the caret. For
@@ -92,7 +92,7 @@ public class Bridge {
     IntPtr handle = new IntPtr(element.Current.NativeWindowHandle); StringBuilder klass = new StringBuilder(80); GetClassName(handle, klass, 80); if ((GetWindowLong(handle, -16) & 0x0020) != 0 && klass.ToString().IndexOf("EDIT", StringComparison.OrdinalIgnoreCase) >= 0) throw new Exception("Password fields are excluded.");
     // Classic edit controls take the message-based path so offsets are exact. Every other control
     // goes through TextPattern.
-    if (Regex.IsMatch(element.Current.AutomationId ?? "", @"password|passcode|creditcard|cardnumber|cvv|secret|apikey|login", RegexOptions.IgnoreCase)) throw new Exception("Sensitive fields are excluded."); var legacy = klass.ToString(); object value; if ((legacy == "Edit" || legacy.StartsWith("WindowsForms10.EDIT.")) && element.TryGetCurrentPattern(ValuePattern.Pattern, out value)) return PlainEdit(req, element, app, handle, (ValuePattern)value);
+    if (Regex.IsMatch(element.Current.AutomationId ?? "", @"password|passcode|creditcard|cardnumber|cvv|secret|apikey|login", RegexOptions.IgnoreCase)) throw new Exception("Sensitive fields are excluded."); var className = klass.ToString(); object value; if ((className == "Edit" || className.StartsWith("WindowsForms10.EDIT.")) && element.TryGetCurrentPattern(ValuePattern.Pattern, out value)) return PlainEdit(req, element, app, handle, (ValuePattern)value);
     // The window extends the single selection by up to 120 characters on each side. The ends stop
     // early at document boundaries.
     object textPattern; if (!element.TryGetCurrentPattern(TextPattern.Pattern, out textPattern)) throw new Exception("This field does not expose a safe text selection. Copy the selected text explicitly instead."); var text = (TextPattern)textPattern; var selections = text.GetSelection(); if (selections.Length != 1) throw new Exception("Select one continuous phrase."); var seed = selections[0]; var window = seed.Clone(); window.MoveEndpointByUnit(TextPatternRangeEndpoint.Start, TextUnit.Character, -120); window.MoveEndpointByUnit(TextPatternRangeEndpoint.End, TextUnit.Character, 120);
@@ -119,12 +119,12 @@ public class Bridge {
     if (command != "apply" && command != "undo") throw new Exception("Unknown native command.");
     var capture = Field(req, "capture", null) as Dictionary<string,object>; if (capture == null || Str(capture, "id") != id || Str(capture, "app") != app || createdAt - Convert.ToInt64(Field(capture, "createdAt", 0)) > 30000 || !canReplaceExact) throw new Exception("The target changed or direct replacement is unsupported. Capture again or use Copy.");
     string expected = command == "undo" ? Str(req, "expected") : Str(capture, "passage"); if (passage != expected) throw new Exception("Text changed. Nothing was replaced.");
-    start = Num(capture, "start"); end = Num(capture, "end"); string rep = Str(req, "replacement");
-    if (start < 0 || end <= start || end > Str(capture, "passage").Length || rep.Length > 400) throw new Exception("Invalid edit.");
+    start = Num(capture, "start"); end = Num(capture, "end"); string replacement = Str(req, "replacement");
+    if (start < 0 || end <= start || end > Str(capture, "passage").Length || replacement.Length > 400) throw new Exception("Invalid edit.");
     // Selection offsets are measured again and compared with the capture, so a caret move after
     // capture blocks apply.
     if (command == "apply" && (selection.GetText(401).Length != Num(capture, "selectionStart") || seed.GetText(151).Length != Num(capture, "selectionLength"))) throw new Exception("Selection changed. Nothing was replaced.");
-    string updated = command == "undo" ? Str(capture, "passage") : expected.Substring(0, start) + rep + expected.Substring(end);
+    string updated = command == "undo" ? Str(capture, "passage") : expected.Substring(0, start) + replacement + expected.Substring(end);
     if (!element.TryGetCurrentPattern(ValuePattern.Pattern, out valuePattern)) throw new Exception("Direct editing is unavailable."); ((ValuePattern)valuePattern).SetValue(updated); return new { replaced = true, value = updated };
   }
   /// <summary>
